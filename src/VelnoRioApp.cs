@@ -15,20 +15,6 @@ using System.Web.Script.Serialization;
 
 namespace VelnoRio
 {
-    public class ChannelItem
-    {
-        public string Id { get; set; }
-        public string Title { get; set; }
-        public string Group { get; set; }
-        public int Num { get; set; }
-        public string DisplayNum { get; set; }
-        public string Url { get; set; }
-        public string FallbackUrl { get; set; }
-        
-        public string StarChar { get; set; } = "☆";
-        public string StarBrush { get; set; } = "#525268";
-    }
-
     public class Program
     {
         private static JavaScriptSerializer _json = new JavaScriptSerializer();
