@@ -615,7 +615,7 @@ namespace VelnoRio
             if (_btnNewPlaylist != null) _btnNewPlaylist.Content = T("new_playlist");
             if (_btnFilterFavs != null) _btnFilterFavs.Content = T("filter_favs");
             if (_btnFilterAll != null) _btnFilterAll.Content = T("filter_all");
-            if (_btnFullscreen != null) _btnFullscreen.Content = T("");
+            if (_btnFullscreen != null) _btnFullscreen.Content = T("fullscreen");
             if (_btnPlayPause != null) _btnPlayPause.Content = T("pause");
             if (_btnStop != null) _btnStop.Content = T("stop");
             if (_txtEmptyTitle != null) _txtEmptyTitle.Text = T("welcome_title");
