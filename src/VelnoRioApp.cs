@@ -1678,7 +1678,7 @@ namespace VelnoRio
                 }
                 else
                 {
-                    EndSplash();
+                    _window.Dispatcher.BeginInvoke(new Action(EndSplash));
                 }
                 
                 if (File.Exists(_cacheFile))
