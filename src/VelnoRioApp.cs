@@ -1188,7 +1188,7 @@ namespace VelnoRio
                     Dictionary<string, string> cats = new Dictionary<string, string>();
                     try
                     {
-                        string qCat = $"{cleaned}/player_api.php?username={user}&password={pass}&action=get_live_categories";
+                        string qCat = $"{cleaned}/player_api.php?username={Uri.EscapeDataString(user)}&password={Uri.EscapeDataString(pass)}&action=get_live_categories";
                         string rCat = client.DownloadString(qCat);
                         var jCat = _json.Deserialize<List<Dictionary<string, object>>>(rCat);
                         if (jCat != null)
@@ -1204,7 +1204,7 @@ namespace VelnoRio
                     
                     ShowLoading("Xtream Codes API", T("loading_xtream_channels"));
                     
-                    string q = $"{cleaned}/player_api.php?username={user}&password={pass}&action=get_live_streams";
+                    string q = $"{cleaned}/player_api.php?username={Uri.EscapeDataString(user)}&password={Uri.EscapeDataString(pass)}&action=get_live_streams";
                     string r = client.DownloadString(q);
                     var list = _json.Deserialize<List<Dictionary<string, object>>>(r);
                     
@@ -1224,8 +1224,8 @@ namespace VelnoRio
                         string catId = item.ContainsKey("category_id") ? item["category_id"].ToString() : "";
                         string group = !string.IsNullOrEmpty(catId) && cats.ContainsKey(catId) ? cats[catId] : "Algemeen";
                         
-                        string playUrl = $"{cleaned}/live/{user}/{pass}/{sid}.ts";
-                        string fallbackUrl = $"{cleaned}/live/{user}/{pass}/{sid}.m3u8";
+                        string playUrl = $"{cleaned}/live/{Uri.EscapeDataString(user)}/{Uri.EscapeDataString(pass)}/{sid}.ts";
+                        string fallbackUrl = $"{cleaned}/live/{Uri.EscapeDataString(user)}/{Uri.EscapeDataString(pass)}/{sid}.m3u8";
                         
                         parsed.Add(new ChannelItem {
                             Id = sid,
