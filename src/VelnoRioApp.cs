@@ -1383,7 +1383,7 @@ namespace VelnoRio
             }
         }
 
-        private static bool SyncVelnoRioPortal(string targetMac, bool silent = false)
+        private static bool SyncVelnoRioPortal(string targetMac, bool silent = false, string portalResponse = null)
         {
             string mac = targetMac.Trim().ToUpper();
             string key = _db.DeviceKey;
@@ -1399,7 +1399,7 @@ namespace VelnoRio
                     string url = string.Format("https://portal.example/app/api.php?action=get_portal&mac={0}&pin={1}", 
                         mac, key);
                     
-                    string res = client.DownloadString(url);
+                    string res = portalResponse ?? client.DownloadString(url);
                     var json = _json.Deserialize<Dictionary<string, object>>(res);
                     
                     if (json != null && json.ContainsKey("has_portal") && Convert.ToBoolean(json["has_portal"]))
@@ -1636,26 +1636,29 @@ namespace VelnoRio
             _mediaSplash.MediaOpened += (s, e) => { try { _mediaSplash.Play(); } catch {} };
 
             _autoSyncTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-            _autoSyncTimer.Tick += (s, e) => {
+            _autoSyncTimer.Tick += async (s, e) => {
                 if (_gridDeviceActivation.Visibility == Visibility.Visible && _gridLoading.Visibility != Visibility.Visible)
                 {
+                    _autoSyncTimer.Stop();
                     try {
                         using (WebClient client = new WebClient())
                         {
                             client.Headers["User-Agent"] = "VelnoRio/2.4 (AutoSync)";
                             string url = string.Format("https://portal.example/app/api.php?action=get_portal&mac={0}&pin={1}", 
                                 _db.MacId, _db.DeviceKey);
-                            string res = client.DownloadString(url);
+                            string res = await System.Threading.Tasks.Task.Run(() => client.DownloadString(url));
                             var json = _json.Deserialize<Dictionary<string, object>>(res);
-                            if (json != null && json.ContainsKey("has_portal") && Convert.ToBoolean(json["has_portal"]))
+                            if (json != null && json.ContainsKey("has_portal") && Convert.ToBoolean(json["has_portal"])
+                                && _gridDeviceActivation.Visibility == Visibility.Visible && _gridLoading.Visibility != Visibility.Visible)
                             {
                                 _txtAutoSyncStatus.Text = T("auto_sync_found");
                                 _txtAutoSyncStatus.Foreground = System.Windows.Media.Brushes.Yellow;
                                 UpdateWpfUi();
-                                SyncVelnoRioPortal(_db.MacId, true);
+                                SyncVelnoRioPortal(_db.MacId, true, res);
                             }
                         }
                     } catch {}
+                    _autoSyncTimer.Start();
                 }
             };
             _autoSyncTimer.Start();
