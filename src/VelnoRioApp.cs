@@ -1611,7 +1611,19 @@ namespace VelnoRio
                 if (_listChannels.SelectedItem is ChannelItem ch) PlayStream(ch);
             };
             _btnStop.Click += (s, e) => StopStream();
-            _btnPlayPause.Click += (s, e) => { if (_currentChannel != null) PlayStream(_currentChannel); };
+            _btnPlayPause.Click += (s, e) => {
+                if (_currentChannel == null) return;
+                if (Equals(_btnPlayPause.Content, T("pause")))
+                {
+                    try { if (_vlcProcess != null && !_vlcProcess.HasExited) _vlcProcess.Kill(); } catch {}
+                    try { _mediaFallback.Pause(); } catch {}
+                    _btnPlayPause.Content = T("play");
+                }
+                else
+                {
+                    PlayStream(_currentChannel);
+                }
+            };
             _sliderVolume.ValueChanged += (s, e) => {
                 int v = (int)Math.Round(_sliderVolume.Value);
                 _txtVolumeVal.Text = v + "%";
