@@ -1578,6 +1578,11 @@ namespace VelnoRio
                     string nam = _db.ActivePlaylist.ContainsKey("Name") ? _db.ActivePlaylist["Name"].ToString() : "Xtream IPTV";
                     LoadXtreamPlaylist(srv, usr, pwd, nam);
                 }
+                else if (_db.ActivePlaylist != null && _db.ActivePlaylist.ContainsKey("Type") && _db.ActivePlaylist["Type"].ToString() == "m3u")
+                {
+                    string nam = _db.ActivePlaylist.ContainsKey("Name") ? _db.ActivePlaylist["Name"].ToString() : "M3U Lijst";
+                    LoadM3uPlaylist(_db.ActivePlaylist["Path"].ToString(), nam);
+                }
                 else
                 {
                     SyncVelnoRioPortal(_db.MacId, false);
