@@ -1054,7 +1054,7 @@ namespace VelnoRio
                 }
                 else if (cat != T("all_channels") && cat != "Alle Zenders")
                 {
-                    if (!string.Equals(ch.Group, cat, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!string.Equals(string.IsNullOrEmpty(ch.Group) ? "Algemeen" : ch.Group, cat, StringComparison.OrdinalIgnoreCase)) continue;
                 }
                 
                 if (!string.IsNullOrEmpty(q))
