@@ -1079,9 +1079,13 @@ namespace VelnoRio
                 if (_vlcProcess != null && !_vlcProcess.HasExited) 
                 { 
                     _vlcProcess.Kill(); 
-                    _vlcProcess = null; 
                 } 
             } catch {}
+            if (_vlcProcess != null)
+            {
+                _vlcProcess.Dispose();
+                _vlcProcess = null;
+            }
             
             try { 
                 _mediaFallback.Stop(); 
