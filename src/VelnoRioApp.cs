@@ -17,7 +17,7 @@ namespace VelnoRio
 {
     public class Program
     {
-        private static JavaScriptSerializer _json = new JavaScriptSerializer();
+        private static JavaScriptSerializer _json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private static Window _window;
         private static string _appDir;
         private static string _dataDir;
