@@ -1557,15 +1557,15 @@ namespace VelnoRio
                 }
                 else
                 {
-                    string lm = _txtModalField1.Text.Trim();
-                    if (lm.Length < 12)
+                    string mac = _txtModalField1.Text.Trim();
+                    if (mac.Length < 12)
                     {
                         _txtModalError.Text = T("modal_err_mac");
                         _txtModalError.Visibility = Visibility.Visible;
                         return;
                     }
                     _gridModalPlaylist.Visibility = Visibility.Collapsed;
-                    SyncVelnoRioPortal(lm, false);
+                    SyncVelnoRioPortal(mac, false);
                 }
             };
             
@@ -1573,7 +1573,7 @@ namespace VelnoRio
             _btnNewPlaylist.Click += (s, e) => { _rbModalXtream.IsChecked = true; UpdateModalFields(); _gridModalPlaylist.Visibility = Visibility.Visible; };
             _btnPairOtherMac.Click += (s, e) => { _rbModalPortal.IsChecked = true; UpdateModalFields(); _gridModalPlaylist.Visibility = Visibility.Visible; };
             _btnSyncPortal.Click += (s, e) => SyncVelnoRioPortal(_db.MacId, false);
-            _btnSyncNow.Click += (snd, ev) => {
+            _btnSyncNow.Click += (s, e) => {
                 if (_db.ActivePlaylist != null && _db.ActivePlaylist.ContainsKey("Type") && _db.ActivePlaylist["Type"].ToString() == "xtream")
                 {
                     string srv = _db.ActivePlaylist["Server"].ToString();
