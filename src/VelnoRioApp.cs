@@ -657,6 +657,7 @@ namespace VelnoRio
         [STAThread]
         public static void Main(string[] args)
         {
+            // Loads WindowsFormsIntegration, which MainWindow.xaml names, before the view is read.
             Type wfhType = typeof(WindowsFormsHost);
 
             _dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelnoRio-Native-Windows");
